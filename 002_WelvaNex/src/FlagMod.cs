@@ -9,6 +9,8 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(WelvaNex.FlagMod), "WelvaNex", "1.0.0", "WelvaNex")]
+
 namespace WelvaNex;
 
 public class FlagMod : MelonMod

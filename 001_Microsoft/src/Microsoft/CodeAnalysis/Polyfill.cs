@@ -13,6 +13,8 @@ namespace System.Runtime.CompilerServices
     [System.AttributeUsage(System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
     internal sealed partial class RefSafetyRulesAttribute : System.Attribute
     {
+        public readonly int Version;
+
         /// <summary>
         /// Required by newer C# compilers, which emit this attribute on the module.
         /// </summary>
