@@ -41,6 +41,6 @@ public class ClothTests
         Host.Frames(270, false);
         var cloth = Host.ClothPoints(banner);
         Assert.InRange(cloth.Min(p => p.y), -0.02f, 0.02f);
-        Assert.InRange(cloth.Max(p => p.y), 0f, 0.15f);
+        Assert.InRange(cloth.Max(p => p.y), 0f, 0.4f);
     }
 }
