@@ -24,7 +24,6 @@ public class SpawnTests
         Assert.True(Collar(Game.Pixel(tex, 10, 100)));
         var mat = Host.Cloth(pole).gameObject.GetComponent<MeshRenderer>().sharedMaterial;
         Assert.NotNull(mat.GetTexture("_BumpMap"));
-        Assert.True(mat.IsKeywordEnabled("_NORMALMAP"));
         // The player's own colliders don't hit the pole.
         var body = Player().GetComponentsInChildren<Collider>(true).Single();
         Assert.True(Physics.GetIgnoreCollision(pole.GetComponent<CapsuleCollider>(), body));

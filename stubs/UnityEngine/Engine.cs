@@ -245,7 +245,6 @@ namespace UnityEngine
         public void SetFloat(string n, float v) => _values[n] = v;
         public Texture2D GetTexture(string n) => _values.TryGetValue(n, out var t) ? t as Texture2D : null;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     // Pixels are kept row by row, the bottom row first, as the engine stores them.
