@@ -76,6 +76,16 @@ static class Game
         Host.Frames(1, false);
     }
 
+    // The hand moves by `step` each frame.
+    public static void Move(string side, Vector3 step, int frames)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            Host.Hand(side).transform.position += step;
+            Host.Frames(1, false);
+        }
+    }
+
     public static GameObject Flag(string name) => Host.Scene().Single(o => o.name == name);
 
     public static Texture2D Albedo(GameObject flag) => Host.Cloth(flag).gameObject.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseMap");

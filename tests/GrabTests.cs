@@ -15,22 +15,13 @@ public class GrabTests
         return Game.Flag("WigglesFlag_France").GetComponent<Rigidbody>();
     }
 
-    static void Move(string side, Vector3 step, int frames)
-    {
-        for (int i = 0; i < frames; i++)
-        {
-            Host.Hand(side).transform.position += step;
-            Host.Frames(1, false);
-        }
-    }
-
     [Fact]
     public void AGrippedPoleFollowsThePalmAndFliesOffWithItsSpeed()
     {
         var body = SpawnPole();
         Game.Grab("right", new Vector3(0.05f, 1.2f, 0.75f));
         Assert.True(body.isKinematic);
-        Move("right", new Vector3(0.02f, 0.01f, 0), 6);
+        Game.Move("right", new Vector3(0.02f, 0.01f, 0), 6);
         Game.Near(new Vector3(0.12f, 0.11f, 0.75f), body.transform.position, 0.001f);
         Game.Hand("right", Host.Hand("right").transform.position, 0);
         Host.Frames(1, false);
@@ -43,7 +34,7 @@ public class GrabTests
     {
         var body = SpawnPole();
         Game.Grab("right", new Vector3(0.05f, 1.2f, 0.75f));
-        Move("right", new Vector3(0.5f, 0, 0), 6);
+        Game.Move("right", new Vector3(0.5f, 0, 0), 6);
         Game.Hand("right", Host.Hand("right").transform.position, 0);
         Host.Frames(1, false);
         Game.Near(new Vector3(20, 0, 0), body.velocity);
@@ -97,11 +88,11 @@ public class GrabTests
         var banner = Game.Flag("WigglesHandFlag_Poland");
         var corner = Host.ClothPoints(banner)[0];
         Game.Grab("left", corner + new Vector3(0.15f, 0, 0));
-        Move("left", new Vector3(0.1f, 0, 0), 2);
+        Game.Move("left", new Vector3(0.1f, 0, 0), 2);
         Game.Near(corner, Host.ClothPoints(banner)[0], 0.001f);
 
         Game.Grab("left", corner + new Vector3(0.13f, 0, 0));
-        Move("left", new Vector3(0.1f, 0.1f, 0), 2);
+        Game.Move("left", new Vector3(0.1f, 0.1f, 0), 2);
         Game.Near(Host.Hand("left").transform.position + new Vector3(0, 0, 0.03f), Host.ClothPoints(banner)[0], 0.001f);
     }
 
@@ -111,7 +102,7 @@ public class GrabTests
         var body = SpawnPole();
         Game.Grab("right", new Vector3(0.05f, 0.6f, 0.75f));
         Game.Grab("left", new Vector3(0.05f, 1.6f, 0.75f));
-        Move("left", new Vector3(0.25f, 0, 0), 2);
+        Game.Move("left", new Vector3(0.25f, 0, 0), 2);
         Game.Near(new Vector3(0.5f, 1, 0).normalized, body.transform.up, 0.001f);
     }
 

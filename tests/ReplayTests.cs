@@ -24,11 +24,7 @@ public class ReplayTests
         Host.Frames(10, false);
         Host.Press("WelvaNex/Europe/France");
         Game.Grab("right", new Vector3(0.05f, 1.2f, 0.75f));
-        for (int i = 0; i < 90; i++)
-        {
-            Host.Hand("right").transform.position += new Vector3(0.01f, 0, 0);
-            Host.Frames(1, false);
-        }
+        Game.Move("right", new Vector3(0.01f, 0, 0), 90);
         Game.World.Stop();
         var take = Path.GetTempFileName();
         Game.World.Save(take);

@@ -25,7 +25,7 @@ public class SpawnTests
         var mat = Host.Cloth(pole).gameObject.GetComponent<MeshRenderer>().sharedMaterial;
         Assert.NotNull(mat.GetTexture("_BumpMap"));
         // The player's own colliders don't hit the pole.
-        var body = Player().GetComponentsInChildren<Collider>(true).Single();
+        var body = BoneLib.Player.PhysicsRig.GetComponentsInChildren<Collider>(true).Single();
         Assert.True(Physics.GetIgnoreCollision(pole.GetComponent<CapsuleCollider>(), body));
 
         Host.Set("WelvaNex/Flag On A Pole", "false");
@@ -40,8 +40,6 @@ public class SpawnTests
         var disc = Game.Pixel(tex, 300, 200);
         Assert.True(disc.r > 120 && disc.g < 40, "red disc");
     }
-
-    static Il2CppSLZ.Marrow.PhysicsRig Player() => BoneLib.Player.PhysicsRig;
 
     [Fact]
     public void ArtIsCachedPerNameAndVariantUntilClearedOrDestroyed()
