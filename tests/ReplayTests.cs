@@ -108,7 +108,7 @@ public class ReplayTests
         Host.Frames(9, false);
         rec.Capture(0.1f);
         // initTime, the names France and Japan, then two frames of two flags each.
-        Assert.Equal(4 + 2 + (2 + 6) + (2 + 5) + 4 + 2 * (5 + 2 * 55), rec.GetSize());
+        Assert.Equal(4 + 2 + (2 + 6) + (2 + 5) + 4 + 2 * (6 + 2 * 55), rec.GetSize());
 
         var written = new BinaryStream();
         rec.WriteToStream(written);

@@ -280,7 +280,7 @@ namespace WelvaNex
         public override int GetSize()
         {
             // The 2 is the uint16 name count. Each name adds a 2-byte length plus its UTF-8 bytes.
-            // The later 4 is the frame count. Each frame adds 5 (time float + entry count byte)
+            // The later 4 is the frame count. Each frame adds 6 (time float + uint16 entry count)
             // and 55 bytes per entry.
             int size = base.GetSize() + 2;
             foreach (var name in Names())
@@ -290,7 +290,7 @@ namespace WelvaNex
             size += 4;
             foreach (var f in _frames)
             {
-                size += 5 + f.S.Length * EntryBytes;
+                size += 6 + f.S.Length * EntryBytes;
             }
             return size;
         }
@@ -313,11 +313,8 @@ namespace WelvaNex
             foreach (var f in _frames)
             {
                 stream.WriteSingle(f.T);
-                // At most 255 entries per frame are written, because the count is a single byte.
-                // GetSize counts all entries, so a frame with more than 255 would report a larger
-                // size than is written.
-                stream.WriteByte((byte)Math.Min(255, f.S.Length));
-                for (int i = 0; i < f.S.Length && i < 255; i++)
+                stream.WriteUInt16((ushort)f.S.Length);
+                for (int i = 0; i < f.S.Length; i++)
                 {
                     var s = f.S[i];
                     stream.WriteInt32(s.Id);
@@ -352,7 +349,7 @@ namespace WelvaNex
             for (int f = 0; f < count; f++)
             {
                 var frame = new Frame { T = stream.ReadSingle() };
-                int m = stream.ReadByte();
+                int m = stream.ReadUInt16();
                 frame.S = new FlagSnap[m];
                 for (int i = 0; i < m; i++)
                 {
