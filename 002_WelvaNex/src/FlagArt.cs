@@ -208,13 +208,14 @@ internal static class FlagArt
     // to 600x400, then the same shading/bead pass as the built-ins.
     private static Texture2D LoadPng(string name, bool pole, float[] height)
     {
+        Texture2D src = null;
         try
         {
             var path = System.IO.Path.Combine(CustomDir, name + ".png");
             if (!System.IO.File.Exists(path)) return null;
             // LoadImage resizes this placeholder to the file's size; any decoded size is then
             // resampled to 600x400.
-            var src = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            src = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             if (!ImageConversion.LoadImage(src, System.IO.File.ReadAllBytes(path), false))
                 return null;
 
@@ -223,8 +224,6 @@ internal static class FlagArt
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
                     px[y * W + x] = src.GetPixelBilinear((x + 0.5f) / W, (y + 0.5f) / H);
-            // The temporary source is no longer needed once resampled.
-            UnityEngine.Object.Destroy(src);
             Finish(px, W, H, pole, height);
             return ToTexture(px, W, H);
         }
@@ -234,6 +233,11 @@ internal static class FlagArt
             // drawing.
             FlagMod.Instance?.LoggerInstance.Warning($"Couldn't load {name}.png: {e.Message}");
             return null;
+        }
+        finally
+        {
+            // The temporary source is no longer needed once resampled, or once loading failed.
+            if (src != null) UnityEngine.Object.Destroy(src);
         }
     }
 
