@@ -93,6 +93,8 @@ public static class Host
 
     public static MeshFilter Cloth(GameObject o) => o.GetComponentsInChildren<MeshFilter>(true).First(f => f.sharedMesh.name == "WigglesFlagCloth");
 
+    public static Material ClothMaterial(GameObject o) => Cloth(o).gameObject.GetComponent<MeshRenderer>().sharedMaterial;
+
     // The cloth's vertices in world space.
     public static Vector3[] ClothPoints(GameObject o)
     {

@@ -46,8 +46,8 @@ while ((line = Console.ReadLine()) != null)
                 foreach (var o in Host.Scene()) Console.WriteLine(Describe(o));
                 break;
             case "texture":
-                var cloth = Host.Cloth(Host.Scene().First(o => o.name == before));
-                File.WriteAllBytes(last, cloth.gameObject.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseMap").EncodeToPNG());
+                var material = Host.ClothMaterial(Host.Scene().First(o => o.name == before));
+                File.WriteAllBytes(last, material.GetTexture("_BaseMap").EncodeToPNG());
                 Console.WriteLine("wrote " + last);
                 break;
             case "lobby": NetworkInfo.Join(byte.Parse(words[0]), int.Parse(words[1]), words.Skip(2).Select(int.Parse).ToArray()); break;

@@ -88,7 +88,7 @@ static class Game
 
     public static GameObject Flag(string name) => Host.Scene().Single(o => o.name == name);
 
-    public static Texture2D Albedo(GameObject flag) => Host.Cloth(flag).gameObject.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseMap");
+    public static Texture2D Albedo(GameObject flag) => Host.ClothMaterial(flag).GetTexture("_BaseMap");
 
     public static Color32 Pixel(Texture2D tex, int x, int y) => tex.GetPixelBilinear((x + 0.5f) / tex.width, (y + 0.5f) / tex.height);
 

@@ -22,7 +22,7 @@ public class SpawnTests
         Assert.True(White(white), "middle stripe white");
         Assert.True(red.r > 150 && red.b < 80, "fly stripe red");
         Assert.True(Collar(Game.Pixel(tex, 10, 100)));
-        var mat = Host.Cloth(pole).gameObject.GetComponent<MeshRenderer>().sharedMaterial;
+        var mat = Host.ClothMaterial(pole);
         Assert.NotNull(mat.GetTexture("_BumpMap"));
         // The player's own colliders don't hit the pole.
         var body = BoneLib.Player.PhysicsRig.GetComponentsInChildren<Collider>(true).Single();
