@@ -3,7 +3,6 @@ using LabFusion.Network;
 using LabFusion.Network.Serialization;
 using LabFusion.Player;
 using LabFusion.SDK.Modules;
-using WelvaNex;
 
 namespace WelvaNex {
     /// <summary>
@@ -57,7 +56,7 @@ namespace WelvaNex {
         public byte Pole;
         public int Id;
         public string Country = "";
-        public float[] P = new float[12];
+        public float[] P = new float[Net.Floats];
 
         /// <summary>
         /// Null size because Country has variable length.

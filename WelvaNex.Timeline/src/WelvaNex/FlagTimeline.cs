@@ -101,7 +101,7 @@ namespace WelvaNex
         /// Bytes per serialized snapshot: id int32, country index uint16, pole byte, then 12 floats
         /// (4 + 2 + 1 + 48 = 55).
         /// </summary>
-        private const int EntryBytes = 4 + 2 + 1 + 12 * 4;
+        private const int EntryBytes = 4 + 2 + 1 + Net.Floats * 4;
 
         private readonly List<Frame> _frames = new List<Frame>();
         private readonly List<FlagSnap> _snap = new List<FlagSnap>();
@@ -212,7 +212,7 @@ namespace WelvaNex
                         {
                             break; // the flag changed between the frames
                         }
-                        for (int i = 1; i < 12; i++)
+                        for (int i = 1; i < Net.Floats; i++)
                         {
                             // Leaves P[1], P[5] and P[9]... no: skips P[1] and P[5], which are
                             // copied from frame a. P[9..11] and every other index are blended.
@@ -320,7 +320,7 @@ namespace WelvaNex
                     stream.WriteInt32(s.Id);
                     stream.WriteUInt16((ushort)names.IndexOf(s.Country));
                     stream.WriteByte(s.Pole ? (byte)1 : (byte)0);
-                    for (int k = 0; k < 12; k++)
+                    for (int k = 0; k < Net.Floats; k++)
                     {
                         stream.WriteSingle(s.P[k]);
                     }
@@ -353,12 +353,12 @@ namespace WelvaNex
                 frame.S = new FlagSnap[m];
                 for (int i = 0; i < m; i++)
                 {
-                    var s = new FlagSnap { Id = stream.ReadInt32(), P = new float[12] };
+                    var s = new FlagSnap { Id = stream.ReadInt32(), P = new float[Net.Floats] };
                     int ix = stream.ReadUInt16();
                     // An index outside the table gives an empty country rather than an exception.
                     s.Country = ix < names.Count ? names[ix] : "";
                     s.Pole = stream.ReadByte() != 0;
-                    for (int k = 0; k < 12; k++)
+                    for (int k = 0; k < Net.Floats; k++)
                     {
                         s.P[k] = stream.ReadSingle();
                     }
