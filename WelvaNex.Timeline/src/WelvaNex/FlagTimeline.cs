@@ -40,13 +40,13 @@ namespace WelvaNex
         /// </summary>
         private static void RegisterType()
         {
-            const BindingFlags f = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-            var field = typeof(SerializableRegistry).GetField(
-                "recorderTypeRegistry", f)?.GetValue(null)
+            const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+            var registry = typeof(SerializableRegistry).GetField(
+                "recorderTypeRegistry", flags)?.GetValue(null)
                 as Dictionary<byte, Type>;
-            if (field != null)
+            if (registry != null)
             {
-                field[RecorderId] = typeof(FlagsRecorder);
+                registry[RecorderId] = typeof(FlagsRecorder);
             }
         }
 
@@ -144,8 +144,7 @@ namespace WelvaNex
             }
             _last = time;
             FlagMod.Snapshot(_snap);
-            var f = new Frame { T = time, S = _snap.ToArray() };
-            _frames.Add(f);
+            _frames.Add(new Frame { T = time, S = _snap.ToArray() });
         }
 
         public override void OnRecordingCompleted()
@@ -214,8 +213,8 @@ namespace WelvaNex
                         }
                         for (int i = 1; i < Net.Floats; i++)
                         {
-                            // Leaves P[1], P[5] and P[9]... no: skips P[1] and P[5], which are
-                            // copied from frame a. P[9..11] and every other index are blended.
+                            // Skips P[1] and P[5], the pinned vertex indices, which are copied from
+                            // frame a. P[9..11] and every other index are blended.
                             if ((i - 1) % 4 != 0 || i >= 9)
                             {
                                 p[i] += (eb.P[i] - p[i]) * k;
