@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Il2CppSLZ.Marrow;
-using HMath = System.Math;
 
 namespace WelvaNex
 {
@@ -24,15 +23,15 @@ namespace WelvaNex
 
         public static V Lerp(V a, V b, float t) { return a + (b - a) * t; }
 
-        public float Len { get { return (float)HMath.Sqrt(x * x + y * y + z * z); } }
+        public float Len { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
 
         public static V From(Vector3 v) { return new V(v.x, v.y, v.z); }
-        public Vector3 U { get { return new Vector3 { x = x, y = y, z = z }; } }
+        public Vector3 U { get { return new Vector3(x, y, z); } }
     }
 
     sealed class Hold
     {
-        public Il2CppSLZ.Marrow.Hand Hand;
+        public Hand Hand;
         public Vector3 LocalPos;
         public Quaternion LocalRot;
         public int Vertex = -1;
@@ -131,8 +130,7 @@ namespace WelvaNex
             HasPole = pole;
             Remote = remote;
             Replay = replay;
-            System.Random rnd = new System.Random();
-            _seed = (float)rnd.NextDouble() * 100f;
+            _seed = (float)new System.Random().NextDouble() * 100f;
             _aero = 412.50003f;
 
             Root = new GameObject((replay ? "WigglesFlagReplay_" : pole ? "WigglesFlag_" : "WigglesHandFlag_") + country);
@@ -199,12 +197,12 @@ namespace WelvaNex
                 {
                     // Structural links to right and below, shear links on both diagonals, and
                     // skip-one links that resist folding.
-                    Bend(i, j, i + 1, j, ref ca, ref cb, ref cl);
-                    Bend(i, j, i, j + 1, ref ca, ref cb, ref cl);
-                    Bend(i, j, i + 1, j + 1, ref ca, ref cb, ref cl);
-                    Bend(i, j, i - 1, j + 1, ref ca, ref cb, ref cl);
-                    Bend(i, j, i + 2, j, ref ca, ref cb, ref cl);
-                    Bend(i, j, i, j + 2, ref ca, ref cb, ref cl);
+                    Link(i, j, i + 1, j, ca, cb, cl);
+                    Link(i, j, i, j + 1, ca, cb, cl);
+                    Link(i, j, i + 1, j + 1, ca, cb, cl);
+                    Link(i, j, i - 1, j + 1, ca, cb, cl);
+                    Link(i, j, i + 2, j, ca, cb, cl);
+                    Link(i, j, i, j + 2, ca, cb, cl);
                 }
             _ca = ca.ToArray();
             _cb = cb.ToArray();
@@ -291,8 +289,8 @@ namespace WelvaNex
             Part(PrimitiveType.Sphere, new Vector3(0, PoleLen + 0.045f, 0), Vector3.one * 0.075f, gold, 1f, 0.7f);
             Part(PrimitiveType.Capsule, new Vector3(0, PoleLen + 0.1f, 0), new Vector3(0.018f, 0.035f, 0.018f), gold, 1f, 0.7f);
             Part(PrimitiveType.Cylinder, new Vector3(0, 0.02f, 0), new Vector3(PoleR * 2.4f, 0.02f, PoleR * 2.4f), new Color(0.06f, 0.06f, 0.07f), 0f, 0.3f);
-            Part(PrimitiveType.Cylinder, new Vector3(0, PoleLen - 0.07f, 0), new Vector3(PoleR * 2.6f, 0.006f, PoleR * 2.6f), silver * 0.8f, ClothW, ClothH);
-            Part(PrimitiveType.Cylinder, new Vector3(0, PoleLen - Top - ClothH, 0), new Vector3(PoleR * 2.6f, 0.006f, PoleR * 2.6f), silver * 0.8f, ClothW, ClothH);
+            Part(PrimitiveType.Cylinder, new Vector3(0, PoleLen - 0.07f, 0), new Vector3(PoleR * 2.6f, 0.006f, PoleR * 2.6f), silver * 0.8f, 0.9f, 0.6f);
+            Part(PrimitiveType.Cylinder, new Vector3(0, PoleLen - Top - ClothH, 0), new Vector3(PoleR * 2.6f, 0.006f, PoleR * 2.6f), silver * 0.8f, 0.9f, 0.6f);
         }
 
         void Part(PrimitiveType type, Vector3 pos, Vector3 scale, Color color, float metallic, float smooth)
@@ -314,7 +312,7 @@ namespace WelvaNex
         /// Adds a distance link from (i0, j0) to (i1, j1) with the current spacing as its rest
         /// length; a neighbour off the grid gives no link.
         /// </summary>
-        void Bend(int i0, int j0, int i1, int j1, ref List<int> ca, ref List<int> cb, ref List<float> cl)
+        void Link(int i0, int j0, int i1, int j1, List<int> ca, List<int> cb, List<float> cl)
         {
             // j1 never goes below j0, so only the column and the bottom row need checking.
             if (i1 < 0 || i1 >= NX || j1 >= NY) return;
@@ -353,7 +351,7 @@ namespace WelvaNex
                     bool edge = i == 0 || i == NX - 1 || j == 0 || j == NY - 1;
                     if (!edge) continue;
                     int idx = j * NX + i;
-                    if (Holds.Exists(delegate (Hold h) { return h.Vertex == idx; })) continue;
+                    if (Holds.Exists(h => h.Vertex == idx)) continue;
                     float d = (_p[idx] - pv).Len;
                     if (d < best)
                     {
@@ -394,7 +392,7 @@ namespace WelvaNex
 
         public void Let(Hand hand)
         {
-            Hold h = Holds.Find(delegate (Hold x) { return x.Hand == hand; });
+            Hold h = Holds.Find(x => x.Hand == hand);
             if (h == null) return;
             Holds.Remove(h);
             // The pole goes back to physics only when the last hand lets go, and only on the
@@ -501,9 +499,8 @@ namespace WelvaNex
         {
             get
             {
-                // A banner counts as moving from one particle's step since the last substep; 165
-                // is row 7, column 11 of the 22 by 15 grid.
-                if (!HasPole) return (_p[165] - _o[165]).Len > 0.0005f;
+                // A banner counts as moving from its centre particle's step since the last substep.
+                if (!HasPole) return (_p[NY / 2 * NX + NX / 2] - _o[NY / 2 * NX + NX / 2]).Len > 0.0005f;
                 if (Body != null && !Body.isKinematic)
                     return Body.velocity.sqrMagnitude > 0.003f || Body.angularVelocity.sqrMagnitude > 0.01f;
                 return false;
@@ -559,7 +556,7 @@ namespace WelvaNex
                 Quaternion q = new Quaternion(p[3], p[4], p[5], p[6]);
                 // The rotation is normalised after the trip over the network; one close to zero
                 // length is dropped and the previous pose is kept.
-                float m = (float)HMath.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+                float m = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
                 if (m < 1e-4f) return;
                 _netRot = new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
                 _hasNet = true;
@@ -822,9 +819,9 @@ namespace WelvaNex
             V rel = wind - v;
             float vn = V.Dot(cross, rel);
             V vt = rel - cross * vn;
-            // Quadratic drag along the normal plus a weaker drag along the surface scaled by Top;
-            // the force is capped at 200 and added whole to each corner.
-            V f = (cross * (vn * HMath.Abs(vn)) + vt * (Top * vt.Len)) * (_aero * area);
+            // Quadratic drag along the normal plus a weaker drag along the surface; the force is
+            // capped at 200 and added whole to each corner.
+            V f = (cross * (vn * Math.Abs(vn)) + vt * (0.08f * vt.Len)) * (_aero * area);
             float m = f.Len;
             if (m > 200f) f = f * (200f / m);
             _acc[a] = _acc[a] + f;
