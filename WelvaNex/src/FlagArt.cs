@@ -100,7 +100,7 @@ internal static class FlagArt
     {
         const int hem = 7, beadRow = 4;     // darkened hem on every edge, beads on the row 4 pixels in
         int hoist = pole ? 22 : 0;           // collar where the flag folds onto the hoist cord
-        var heralds = new[] { 0.1f, 0.5f, 0.9f }; // ring emblems down the hoist
+        var rings = new[] { 0.1f, 0.5f, 0.9f }; // ring emblems down the hoist
         for (int y = 0; y < H; y++)
             for (int x = 0; x < W; x++)
             {
@@ -109,9 +109,9 @@ internal static class FlagArt
                 float shade = 1f, h = 0f;
                 // Checker of 2x2-pixel cells for the weave; raised cells are lighter and get +0.35
                 // height.
-                bool tri = ((x >> 1) + (y >> 1)) % 2 == 0;
-                shade *= tri ? 1.03f : 0.965f;
-                h += tri ? 0.35f : 0f;
+                bool raised = ((x >> 1) + (y >> 1)) % 2 == 0;
+                shade *= raised ? 1.03f : 0.965f;
+                h += raised ? 0.35f : 0f;
 
                 // Per-pixel hash jitter of the tone.
                 uint hh = (uint)(x * 73856093 ^ y * 19349663);
@@ -137,7 +137,7 @@ internal static class FlagArt
                     c = new Color32(0xE8, 0xE2, 0xD2, 255);
                     shade *= x >= hoist - 2 ? 0.75f : 1f; // half-seam along the fold
                     h += 0.8f;
-                    foreach (var hy in heralds)
+                    foreach (var hy in rings)
                     {
                         // Rings sit at the collar's centre column, at 10%, 50% and 90% of the
                         // height.
@@ -462,10 +462,10 @@ internal static class FlagArt
             // Triangle depth 0.577 is shared by Cuba, Puerto Rico and Philippines; the star x
             // 0.1923 is one third of it.
             p.Tri(0.577f, 0xCF142B);
-            p.Star(0.19233334f, 0.5f, 0.13f, Wt); }),
+            p.Star(0.577f / 3f, 0.5f, 0.13f, Wt); }),
         new("Puerto Rico", "Americas", p => { p.HStripes(new uint[] { 0xED0000, Wt, 0xED0000, Wt, 0xED0000 });
             p.Tri(0.577f, 0x0050F0);
-            p.Star(0.19233334f, 0.5f, 0.13f, Wt); }),
+            p.Star(0.577f / 3f, 0.5f, 0.13f, Wt); }),
 
         new("Jamaica", "Americas", p =>
         {
@@ -699,8 +699,8 @@ internal static class FlagArt
         {
             p.HStripes(new uint[] { 0x0038A8, 0xCE1126 });
             p.Tri(0.577f, Wt);
-            p.Star(0.19233334f, 0.5f, 0.12f, 0xFCD116, 0, 8, 0.45f);
-            p.Circle(0.19233334f, 0.5f, 0.06f, 0xFCD116);
+            p.Star(0.577f / 3f, 0.5f, 0.12f, 0xFCD116, 0, 8, 0.45f);
+            p.Circle(0.577f / 3f, 0.5f, 0.06f, 0xFCD116);
             p.Star(0.045f, 0.1f, 0.04f, 0xFCD116);
             p.Star(0.045f, 0.9f, 0.04f, 0xFCD116);
             p.Star(0.5f, 0.5f, 0.04f, 0xFCD116, 90f);

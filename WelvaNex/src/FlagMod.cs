@@ -58,8 +58,8 @@ public class FlagMod : MelonMod
     {
         // Net.Load is only tried when the matching mod is registered, so a missing glue assembly
         // only warns when it would matter.
-        if (MelonTypeBase<MelonMod>.RegisteredMelons.Any(m => m.Info.Name == "LabFusion") && Net.Load("WelvaNex.Fusion", "WelvaNex.FlagNet", LoggerInstance)) LoggerInstance.Msg("Fusion sync on");
-        if (MelonTypeBase<MelonMod>.RegisteredMelons.Any(m => m.Info.Name == "Timeline") && Net.Load("WelvaNex.Timeline", "WelvaNex.FlagTimeline", LoggerInstance)) LoggerInstance.Msg("Timeline recording on");
+        if (MelonMod.RegisteredMelons.Any(m => m.Info.Name == "LabFusion") && Net.Load("WelvaNex.Fusion", "WelvaNex.FlagNet", LoggerInstance)) LoggerInstance.Msg("Fusion sync on");
+        if (MelonMod.RegisteredMelons.Any(m => m.Info.Name == "Timeline") && Net.Load("WelvaNex.Timeline", "WelvaNex.FlagTimeline", LoggerInstance)) LoggerInstance.Msg("Timeline recording on");
     }
 
     private void BuildMenu()
@@ -272,7 +272,7 @@ public class FlagMod : MelonMod
             var fast = f.Held || f.Moving; // faster while it's moving and while you're holding it
             // About 15 sends a second while fast, once a second otherwise; only the slow sends are
             // reliable, since a lost fast one is soon replaced.
-            f.NextSend = now + (fast ? .06666667f : 1f);
+            f.NextSend = now + (fast ? 1f / 15f : 1f);
             f.Owner = me; // always restate who owns it
             f.Pack(_buf);
             Net.Send(0, me, f.Id, f.HasPole, f.Country, _buf, !fast);
